@@ -1,0 +1,18 @@
+using System;
+using System.ServiceProcess;
+
+namespace RaldeNo.Services.Background
+{
+    internal interface IStoppableService
+    {
+        bool CanStop { get; }
+
+        ServiceControllerStatus Status { get; }
+
+        void Refresh();
+
+        void Stop();
+
+        void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout);
+    }
+}

@@ -1,0 +1,13 @@
+namespace RaldeNo.Services.Core.Entities
+{
+    /// <summary>
+    /// NotVerified is the default value before any check has run.
+    /// </summary>
+    public enum PmsCommunicationStatus
+    {
+        NotVerified,
+        Working,
+        Error,
+        NotMonitored
+    }
+}
