@@ -61,10 +61,10 @@ namespace RaldeNo.Services.Core
         private static void InitializeIoc()
         {
             ObjectFactory.Initialize(x => {
-                x.For<IAccessRepository>().Use(() => { return new AccessRepository(); });
-                x.For<ICompanyRepository>().Use(() => { return new CompanyRepository(); });
-                x.For<ICommandRepository>().Use(() => { return new CommandRepository(); });
-                x.For<IAccountStatementRepository>().Use(() => { return new AccountStatementRepository(); });
+                x.For<IAccessRepository>().Use(() => new AccessRepository());
+                x.For<ICompanyRepository>().Use(() => new CompanyRepository());
+                x.For<ICommandRepository>().Use(() => new CommandRepository());
+                x.For<IAccountStatementRepository>().Use(() => new AccountStatementRepository());
             });
         }
 

@@ -19,6 +19,7 @@ namespace RaldeNo.Services.Core
         private IEnumerable<Process> _runningProcesses;
         private ServiceController[] _windowServices;
         private List<ManageProcess> _initializedInThisRound;
+        private ServiceStopper _serviceStopper;
 
         /// <summary>
         /// One round: take snapshots, start whatever is stopped (with its dependency chain), then
@@ -80,6 +81,40 @@ namespace RaldeNo.Services.Core
         }
 
         /// <summary>
+        /// Garante a pasta de logs e o arquivo de log do serviço agente.
+        /// </summary>
+        public void PrepareLogFile()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(GetLogPath()));
+
+            if (!File.Exists(GetLogPath()))
+            {
+                File.Create(GetLogPath()).Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Encerra todos os processos e serviços gerenciados (ServiceStopper) e diz se todos
+        /// pararam. Tira novas fotografias ao final, para que ToProcessForStoppedProcess, nesta
+        /// mesma instância, inicie o que foi parado e devolva a recuperação suspensa.
+        /// </summary>
+        public bool StopAllProcesses()
+        {
+            PrepareRound();
+            _serviceStopper = new ServiceStopper();
+
+            var allStopped = true;
+            foreach (var item in _manageProcesses)
+            {
+                var service = item.IsWindowService ? GetServiceControllerToManageProcess(item) : null;
+                allStopped &= _serviceStopper.Stop(service == null ? null : new ServiceControllerAdapter(service), item.ServiceName, item.ProcessName);
+            }
+
+            PrepareRound();
+            return allStopped;
+        }
+
+        /// <summary>
         /// Prepara a execução initializando as variáveis utilizadas em todo o procedimento
         /// </summary>
         private void PrepareRound()
@@ -133,6 +168,8 @@ namespace RaldeNo.Services.Core
                     StartProcessAndKillAndStartDependentsIfNecessary(item);
                 }
             }
+
+            _serviceStopper?.RestoreRecovery();
         }
 
         private bool IsActiveInThisMachine(ManageProcess manage)

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.ServiceProcess;
 using System.Timers;
+using RaldeNo.Services.Core;
 
 namespace RaldeNo.Services.Background
 {

@@ -1,6 +1,8 @@
 using ICSharpCode.SharpZipLib.Zip;
+using RaldeNo.Services.Core;
 using RestSharp;
 using System;
+using System.Configuration;
 using System.IO;
 using System.Net.Http;
 using System.Reflection;
@@ -11,7 +13,7 @@ namespace RaldeNo.Services.Background
     public class UpdateService
     {
         private readonly RestClient _client;
-        private readonly string _newVersionUrl = "https://downloads.updates.example/files";
+        private readonly string _newVersionUrl = ConfigurationManager.AppSettings["UpdateUrl"] ?? "https://downloads.updates.example/files";
         private readonly string _newVersionsPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "versions");
         private readonly string _executingPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "services");
         private readonly object _servicesLock;

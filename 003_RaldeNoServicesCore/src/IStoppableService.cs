@@ -1,7 +1,7 @@
 using System;
 using System.ServiceProcess;
 
-namespace RaldeNo.Services.Background
+namespace RaldeNo.Services.Core
 {
     internal interface IStoppableService
     {

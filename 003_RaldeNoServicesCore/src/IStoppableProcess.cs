@@ -1,6 +1,6 @@
 using System;
 
-namespace RaldeNo.Services.Background
+namespace RaldeNo.Services.Core
 {
     internal interface IStoppableProcess : IDisposable
     {

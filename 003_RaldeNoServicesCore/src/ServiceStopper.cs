@@ -5,7 +5,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.ServiceProcess;
 
-namespace RaldeNo.Services.Background
+namespace RaldeNo.Services.Core
 {
     /// <summary>
     /// Encerra os serviços e finaliza os processos que não saem a tempo, suspendendo a
