@@ -54,7 +54,7 @@ namespace RaldeNo.Services.IntegratorValidator.Validators
 
             switch (integration.Pms)
             {
-                case IntegrationPms.CmNet:
+                case IntegrationPms.Cm:
                     return TestOracle(integration);
 
                 case IntegrationPms.Fusion:
@@ -70,7 +70,7 @@ namespace RaldeNo.Services.IntegratorValidator.Validators
                 case IntegrationPms.AppHits:
                     return TestAppHitsIntermediated();
 
-                case IntegrationPms.DesbravadorLightWebApi:
+                case IntegrationPms.DesbravadorLightWeb:
                     return TestRestEndpoint(integration.Pms.ToString(), integration.DesbravadorLightWebApi != null ? integration.DesbravadorLightWebApi.IntegrationUrl : null);
 
                 case IntegrationPms.Anhembi:

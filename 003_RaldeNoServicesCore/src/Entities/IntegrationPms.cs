@@ -26,6 +26,20 @@ namespace RaldeNo.Services.Core.Entities
         ConceptPrime,
         DesbravadorFrontOffice,
         Erbon,
-        Silbeck
+        Silbeck,
+        Fusion,
+        InnMaster,
+        Anhembi,
+        Synchro,
+        Volare,
+        Wincash,
+        DUO,
+        Sencinet,
+        Hosting,
+        HDTotvs,
+        TotvsPms,
+        Princess,
+        EVO,
+        OpenHotel
     }
 }

@@ -28,11 +28,12 @@ namespace RaldeNo.Services.Core.Repositories
             }
 
             // Falha de rede/THTTP do RestSharp vira exceção limpa em vez de JSON vazio
-            // (evita o opaco "Path '', line 0, position 0" na desserialização).
+            // (evita o opaco "Path '', line 0, position 0" na desserialização); a falha de rede
+            // segue como InnerException, para quem classifica a causa.
             if (string.IsNullOrEmpty(response.Content))
             {
                 throw new System.Exception(string.Format("Sem resposta do web server (HTTP {0} {1}, ResponseStatus={2})",
-                    (int)response.StatusCode, response.StatusCode, response.ResponseStatus));
+                    (int)response.StatusCode, response.StatusCode, response.ResponseStatus), response.ErrorException);
             }
 
             return JsonConvert.DeserializeObject<Company>(response.Content);
