@@ -214,7 +214,7 @@ namespace InternalApi
 
             var settings = integration["AppHitsApi"] as JObject;
             if (settings == null || string.IsNullOrEmpty((string)settings["IntegrationUrl"]) || string.IsNullOrEmpty((string)settings["TenantName"])
-                || string.IsNullOrEmpty((string)settings["SsoKey"]) || (int?)settings["PropertyCode"] > 0 != true || (int?)settings["ApplicationCode"] > 0 != true)
+                || string.IsNullOrEmpty((string)settings["SsoKey"]) || !((int?)settings["PropertyCode"] > 0) || !((int?)settings["ApplicationCode"] > 0))
             {
                 status = 502;
                 return "{\"Message\":\"Configurações da App Hits incompletas.\"}";
