@@ -50,11 +50,8 @@ namespace RaldeNo.Integration.Service.Mikrotik
                     return true;
                 }
 
-                Error = reply.Find(word => word.StartsWith("=message=")) ?? string.Join(" ", reply);
-                if (Error.StartsWith("=message="))
-                {
-                    Error = Error.Substring("=message=".Length);
-                }
+                var message = reply.Find(word => word.StartsWith("=message="));
+                Error = message != null ? message.Substring("=message=".Length) : string.Join(" ", reply);
 
                 return false;
             }
