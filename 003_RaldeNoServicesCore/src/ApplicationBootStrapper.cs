@@ -117,11 +117,12 @@ namespace RaldeNo.Services.Core
             var key = _getProperty(iniFile, "Key");
             if (!String.IsNullOrEmpty(key))
             {
-                // The key frame is "id_password": "42_abc" gives CompanyId 42 and password "abc".
+                // The key frame is "id_password": "42_abc" gives CompanyId 42 and password "abc";
+                // the password is everything after the first underscore ("42_a_b" gives "a_b").
                 // Without a Key, CompanyId keeps its current value (0 on first load) and the
                 // lookup below still runs.
                 CompanyId         = int.Parse(key.Split('_')[0]);
-                WebServerPassword = key.Split('_')[1];
+                WebServerPassword = key.Split(new[] { '_' }, 2)[1];
             }
 
             IntegrationHttpDebugLogger.LogBootstrapTarget(WebServerUrl, CompanyId);

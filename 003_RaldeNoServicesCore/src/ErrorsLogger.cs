@@ -114,16 +114,10 @@ namespace RaldeNo.Services.Core
 
         public static void LogError(Exception exception)
         {
+            // WriteMessage already writes the whole chain, inner exceptions included; the
+            // separator line follows it once.
             WriteMessage(exception);
-
-            if (exception.InnerException != null)
-            {
-                LogError(exception.InnerException);
-            } else
-            {
-                // The separator line is written once, after the innermost exception.
-                WriteMessage("".PadRight(50, '='));
-            }
+            WriteMessage("".PadRight(50, '='));
         }
 
         public static void LogError(string sector, String message)

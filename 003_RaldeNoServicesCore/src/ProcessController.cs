@@ -199,9 +199,10 @@ namespace RaldeNo.Services.Core
             var xmlPath = GetManageProcessesFile();
 
             var serializer = new XmlSerializer(typeof(List<ManageProcess>));
-            var reader = new FileStream(xmlPath, FileMode.Open);
-            _manageProcesses = (List<ManageProcess>)serializer.Deserialize(reader);
-            reader.Close();
+            using (var reader = new FileStream(xmlPath, FileMode.Open))
+            {
+                _manageProcesses = (List<ManageProcess>)serializer.Deserialize(reader);
+            }
         }
 
         private void StartProcessAndKillAndStartDependentsIfNecessary(ManageProcess item)
@@ -278,9 +279,10 @@ namespace RaldeNo.Services.Core
 
             if (serviceController != null && serviceController.CanStop)
             {
-                // Stop does not wait for the state change, and Refresh reads the current status,
-                // so the result may still show StopPending.
+                // Waits (up to 60 s) until the service is stopped, so that a Start right after
+                // it does not find the service still StopPending.
                 serviceController.Stop();
+                serviceController.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(60));
                 serviceController.Refresh();
             }
 
@@ -293,7 +295,7 @@ namespace RaldeNo.Services.Core
 
             if (serviceController != null)
             {
-                // Start does not wait either, so the result may still show StartPending.
+                // Start does not wait, so the result may still show StartPending.
                 serviceController.Start();
                 serviceController.Refresh();
             }
