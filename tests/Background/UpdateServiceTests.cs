@@ -47,6 +47,47 @@ namespace RaldeNo.Tests.Background
         }
 
         [Fact]
+        public void UpdateDownloadsTheZipOfATrimmedVersion()
+        {
+            var good = ZipWithOneFile();
+            var downloaded = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "versions", "2.zip");
+            var config = Path.GetTempFileName();
+
+            using (var server = new LoopbackServer((request, body) =>
+                request.Url.AbsolutePath == "/version.txt" ? Tuple.Create(200, "2\r\n") : Tuple.Create(200, good)))
+            {
+                // UpdateUrl comes from the program's App.config, so Update runs in a domain that reads this one.
+                File.WriteAllText(config, "<configuration><appSettings><add key=\"UpdateUrl\" value=\"" + server.Url + "\" /></appSettings></configuration>");
+                var domain = AppDomain.CreateDomain("update", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
+                try
+                {
+                    domain.DoCallBack(UpdateUntilTheServicesStop);
+                }
+                finally
+                {
+                    AppDomain.Unload(domain);
+                    File.Delete(config);
+                }
+            }
+
+            Assert.True(File.Exists(downloaded));
+            File.Delete(downloaded);
+        }
+
+        // After the download, Update stops the managed services: that needs ManageProcesses.xml and
+        // Windows' service manager, so it throws here.
+        private static void UpdateUntilTheServicesStop()
+        {
+            try
+            {
+                new UpdateService(new object()).Update();
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        [Fact]
         public void ExtractRetriesIoErrorsUpToTheAttemptsAndRethrowsOthers()
         {
             var calls = 0;

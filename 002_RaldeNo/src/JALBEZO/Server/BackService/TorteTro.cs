@@ -66,7 +66,7 @@ namespace JALBEZO.Server.BackService
 
         protected override void OnStop()
         {
-
+            _resetServicesTimer.Stop();
         }
         protected override void OnContinue()
         {

@@ -81,7 +81,11 @@ namespace RaldeNo.Services.Background
             _updateServicesTimer.Start();
         }
 
-        protected override void OnStop() { }
+        protected override void OnStop()
+        {
+            _resetServicesTimer.Stop();
+            _updateServicesTimer.Stop();
+        }
 
         protected override void OnContinue() { base.OnContinue(); }
 

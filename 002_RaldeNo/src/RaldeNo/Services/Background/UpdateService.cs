@@ -57,7 +57,8 @@ namespace RaldeNo.Services.Background
                 using (var response = client.GetAsync($"{_newVersionUrl}/version.txt").Result)
                 {
                     response.EnsureSuccessStatusCode();
-                    return response.Content.ReadAsStringAsync().Result;
+                    // The file may end in a newline; the version goes into the zip's name and the config.
+                    return response.Content.ReadAsStringAsync().Result.Trim();
                 }
             }
         }
